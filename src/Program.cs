@@ -778,7 +778,10 @@ internal class Program
             IsBackground = false,
             Name = "StreamTag System Tray"
         };
-        trayThread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows())
+        {
+            trayThread.SetApartmentState(ApartmentState.STA);
+        }
         trayThread.Start();
 
         await trayClosed.Task;
