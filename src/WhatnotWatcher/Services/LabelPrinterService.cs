@@ -26,6 +26,9 @@ public class LabelPrinterService
 
     public PrinterProfile GetDefaultPrinterInfo()
     {
+        // System.Drawing on Linux gives the printer's default paper only to the first document
+        // after it reads the printer list; reading the list again keeps it from falling to A4.
+        if (!OperatingSystem.IsWindows()) _ = PrinterSettings.InstalledPrinters;
         using var document = new PrintDocument();
         if (!document.PrinterSettings.IsValid)
             throw new InvalidOperationException("The Windows default printer is not available.");
@@ -85,6 +88,8 @@ public class LabelPrinterService
     private static void PrintSinglePage(
         string jobKey, AuctionEndedEvent auction, LabelRenderer renderer, bool basketOnly)
     {
+        // Keeps the default paper on Linux, as in GetDefaultPrinterInfo.
+        if (!OperatingSystem.IsWindows()) _ = PrinterSettings.InstalledPrinters;
         using var document = new PrintDocument
         {
             DocumentName = "StreamTag label " + jobKey,
