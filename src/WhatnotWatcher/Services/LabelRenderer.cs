@@ -62,7 +62,6 @@ public sealed class LabelRenderer
         var scale = Math.Max(1f, graphics.DpiX / unitsPerInch / graphics.PageScale);
         using var bitmap = new Bitmap(
             (int)Math.Ceiling(bounds.Width * scale), (int)Math.Ceiling(bounds.Height * scale));
-        bitmap.SetResolution(graphics.DpiX, graphics.DpiY);
         using (var canvas = Graphics.FromImage(bitmap))
         {
             canvas.PageUnit = GraphicsUnit.Pixel;
@@ -88,7 +87,7 @@ public sealed class LabelRenderer
     /// <summary>
     /// Draws the text centred in the box in the largest size, from one that fills the box's
     /// height down to 30% of that, at which it fits in maxLines lines. At the smallest size the
-    /// text is cut to whole lines and ends in an ellipsis.
+    /// text is cut to the longest start that fits with an ellipsis.
     /// </summary>
     private static void DrawFitted(Graphics canvas, string? text, RectangleF box, int maxLines)
     {
@@ -107,20 +106,31 @@ public sealed class LabelRenderer
         while (true)
         {
             using var font = new Font(FontFamily.GenericSansSerif, size, FontStyle.Bold, GraphicsUnit.Pixel);
-            var lineHeight = font.GetHeight(canvas);
-            var needed = canvas.MeasureString(text, font, maxLines == 1 ? int.MaxValue : (int)box.Width, format);
-            var lines = (int)Math.Round(needed.Height / lineHeight);
-            if ((needed.Width <= box.Width && lines <= maxLines && needed.Height <= box.Height)
-                || size <= smallest)
+            var lineHeight = canvas.MeasureString("X", font).Height;
+            bool Fits(string value)
             {
-                // Half a line of room above the last whole line: the measured line can be a little
-                // taller than the font's line height, and LineLimit drops a line that does not fit.
-                var shown = Math.Max(1, Math.Min(Math.Min(lines, maxLines), (int)(box.Height / lineHeight)));
-                var height = Math.Min(box.Height, (shown + 0.5f) * lineHeight);
-                var area = new RectangleF(box.X, box.Y + (box.Height - height) / 2, box.Width, height);
-                format.Trimming = StringTrimming.EllipsisCharacter;
-                format.FormatFlags |= StringFormatFlags.LineLimit;
-                canvas.DrawString(text, font, Brushes.Black, area, format);
+                var needed = maxLines == 1
+                    ? canvas.MeasureString(value, font, PointF.Empty, format)
+                    : canvas.MeasureString(value, font, (int)box.Width, format);
+                return needed.Width <= box.Width && needed.Height <= box.Height
+                    && needed.Height < lineHeight * (maxLines + 0.5f);
+            }
+
+            if (Fits(text) || size <= smallest)
+            {
+                if (!Fits(text))
+                {
+                    // Binary search for the longest start of the text that fits with "…".
+                    int shortest = 0, longest = text.Length - 1;
+                    while (shortest < longest)
+                    {
+                        var middle = (shortest + longest + 1) / 2;
+                        if (Fits(text[..middle].TrimEnd() + "…")) shortest = middle;
+                        else longest = middle - 1;
+                    }
+                    text = text[..shortest].TrimEnd() + "…";
+                }
+                canvas.DrawString(text, font, Brushes.Black, box, format);
                 return;
             }
             size *= 0.9f;
