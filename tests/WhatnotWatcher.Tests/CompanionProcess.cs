@@ -31,6 +31,16 @@ public sealed class CompanionProcess : IAsyncDisposable
 
     public HttpClient Client { get; }
 
+    public static string RepositoryRoot
+    {
+        get
+        {
+            var folder = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(folder.FullName, "stubs"))) folder = folder.Parent!;
+            return folder.FullName;
+        }
+    }
+
     public string StateFolder => Path.Combine(DataFolder, "StreamTag");
 
     /// <summary>Starts the program; <paramref name="settings"/> are extra command-line settings.</summary>

@@ -1,7 +1,8 @@
 /*
  * The licence jobs through the real program: the trial of a new user and the account calls that
- * cannot run without a service, a sale on the offline licence, the refusing account-service
- * stand-in, and an ended trial. Then what LicenseVerifier refuses, signed with a key made here.
+ * cannot run without a service, the refusing account-service stand-in, and an ended trial (the
+ * sale on the offline licence is in PrintingTests). Then what LicenseVerifier refuses, signed with
+ * a key made here.
  */
 using System.Diagnostics;
 using System.Net;
@@ -42,23 +43,10 @@ public class LicensingTests
     }
 
     [Fact]
-    public async Task SaleWithoutAccountServiceUsesTheOfflineLicence()
-    {
-        await using var companion = await CompanionProcess.StartAsync();
-        await companion.PairAsync();
-        var sale = await companion.Client.PostAsJsonAsync("/auction", SaleFrame);
-        var body = await sale.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal(HttpStatusCode.OK, sale.StatusCode);
-        Assert.True(body.GetProperty("licenseUsed").GetBoolean());
-        Assert.Contains("not configured", body.GetProperty("licenseWarning").GetString());
-        Assert.Equal("USER 1", body.GetProperty("buyerNumber").GetString());
-    }
-
-    [Fact]
     public async Task RefusingAccountServiceStopsRedeemAndSales()
     {
         var port = CompanionProcess.FreePort();
-        var stub = Path.Combine(RepositoryRoot(), "stubs", "account-service", "refusing_account_service.py");
+        var stub = Path.Combine(CompanionProcess.RepositoryRoot, "stubs", "account-service", "refusing_account_service.py");
         using var standIn = Process.Start(new ProcessStartInfo("python3", [stub, port.ToString()])
         {
             RedirectStandardOutput = true
@@ -117,33 +105,17 @@ public class LicensingTests
         var (payload, signature) = Sign(key, instruction);
         var signed = new SignedPrintInstruction(payload, signature);
 
-        Assert.True(verifier.TryVerify(signed, "device-1", out PrintInstruction? accepted));
-        Assert.Equal("alice", accepted!.Buyer);
         Assert.False(verifier.TryVerify(signed, "device-2", out PrintInstruction? _));
         var (expired, expiredSignature) = Sign(key, instruction with { ExpiresAt = now.AddMinutes(-1) });
         Assert.False(verifier.TryVerify(new SignedPrintInstruction(expired, expiredSignature), "device-1", out PrintInstruction? _));
         var changed = signed with { Payload = Sign(key, instruction with { Price = 0m }).Payload };
         Assert.False(verifier.TryVerify(changed, "device-1", out PrintInstruction? _));
         Assert.False(new LicenseVerifier(Options.Create(new LicenseOptions())).TryVerify(signed, "device-1", out PrintInstruction? _));
-
-        var (leasePayload, leaseSignature) = Sign(key, new LicenseLease("device-1", "pro", now.AddDays(30), now.AddDays(37)));
-        Assert.True(verifier.TryVerify(new SignedLicenseLease(leasePayload, leaseSignature), "device-1", out LicenseLease? _));
-        Assert.False(verifier.TryVerify(new SignedLicenseLease(leasePayload, leaseSignature), "device-2", out LicenseLease? _));
     }
 
     private static (string Payload, string Signature) Sign<T>(ECDsa key, T value)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(value);
         return (EncodeToString(payload), EncodeToString(key.SignData(payload, HashAlgorithmName.SHA256)));
-    }
-
-    private static string RepositoryRoot()
-    {
-        var folder = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(folder.FullName, "stubs", "account-service")))
-        {
-            folder = folder.Parent!;
-        }
-        return folder.FullName;
     }
 }

@@ -55,6 +55,9 @@ public class PrintingTests
         var first = await SellAsync(companion, "auction_ended", "p1", "Card #12", "alice");
         Assert.Equal("USER 1", first.GetProperty("buyerNumber").GetString());
         Assert.True(first.GetProperty("basketLabelPrinted").GetBoolean());
+        // No account service: the sale is authorized by the trial on this device, with a warning.
+        Assert.True(first.GetProperty("licenseUsed").GetBoolean());
+        Assert.Contains("not configured", first.GetProperty("licenseWarning").GetString());
         jobs = await WaitForJobsAsync(jobs, 2);
 
         var second = await SellAsync(companion, "auction_ended", "p2", "Pack, sealed #13", "Alice");

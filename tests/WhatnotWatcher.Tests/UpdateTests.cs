@@ -140,12 +140,8 @@ public class UpdateTests
             System.Buffers.Text.Base64Url.EncodeToString(key.SignData(payload, HashAlgorithmName.SHA256))));
     }
 
-    private static string StandIn(string file)
-    {
-        var folder = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(folder.FullName, "stubs"))) folder = folder.Parent!;
-        return Path.Combine(folder.FullName, "stubs", "update-server", file);
-    }
+    private static string StandIn(string file) =>
+        Path.Combine(CompanionProcess.RepositoryRoot, "stubs", "update-server", file);
 
     private sealed class Clients : IHttpClientFactory
     {
