@@ -20,6 +20,9 @@ public sealed class ShowStorageService
     private static readonly Regex DataUrl = new(
         @"^data:image/([a-z0-9.+-]+);base64,([a-z0-9+/=\s]+)$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    // What Windows or any other system refuses in a file name.
+    private static readonly HashSet<char> InvalidNameChars =
+        Path.GetInvalidFileNameChars().Concat("<>:\"/\\|?*").ToHashSet();
     private static readonly Regex ReservedName = new(
         @"^(CON|PRN|AUX|NUL|COM\d|LPT\d)(\..*)?$", RegexOptions.IgnoreCase);
     private readonly object _sync = new();
@@ -137,10 +140,9 @@ public sealed class ShowStorageService
     /// </summary>
     private static string SafeName(string? name, string fallback)
     {
-        var invalid = Path.GetInvalidFileNameChars().Concat("<>:\"/\\|?*").ToHashSet();
         string Clean(string? value)
         {
-            var chars = (value ?? "").Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c);
+            var chars = (value ?? "").Select(c => InvalidNameChars.Contains(c) || char.IsControl(c) ? '_' : c);
             var cleaned = new string(chars.Take(80).ToArray()).Trim().TrimEnd('.').Trim();
             return ReservedName.IsMatch(cleaned) ? "_" + cleaned : cleaned;
         }
