@@ -43,6 +43,12 @@ public class StartAndTrayTests
         var token = (await paired.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
         companion.Client.DefaultRequestHeaders.Add(WhatnotWatcher.Services.BridgeAuthService.HeaderName, token);
         Assert.Equal(HttpStatusCode.OK, (await companion.Client.GetAsync("/control")).StatusCode);
+
+        code = await companion.ShowPairingCodeAsync();
+        for (var i = 0; i < 5; i++)
+            await companion.Client.PostAsJsonAsync("/bridge/pair", new { code = "000000" });
+        Assert.Equal(HttpStatusCode.Unauthorized,
+            (await companion.Client.PostAsJsonAsync("/bridge/pair", new { code })).StatusCode);
     }
 
     [Fact]

@@ -4,7 +4,7 @@
  * current user. CreatePairingCode issues a code that lasts five minutes. Exchange checks and
  * consumes that code, then returns the token. After that, each request is authorized by comparing
  * one header against the token. Pairing state is guarded by one lock, so a code must be created
- * before Exchange can succeed, and each code works once.
+ * before Exchange can succeed, each code works once, and five failed tries end it.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -21,6 +21,7 @@ public sealed class BridgeAuthService
     private readonly object _gate = new();
     private string? _pairingCode;
     private DateTimeOffset _pairingExpiresAt;
+    private int _pairingFailures;
 
     public BridgeAuthService()
     {
@@ -56,6 +57,7 @@ public sealed class BridgeAuthService
             // 999999.
             _pairingCode = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
             _pairingExpiresAt = DateTimeOffset.UtcNow.AddMinutes(5);
+            _pairingFailures = 0;
             return _pairingCode;
         }
     }
@@ -66,13 +68,16 @@ public sealed class BridgeAuthService
         {
             var actual = (code ?? "").Trim();
             // A missing code, a wrong length, an expired code or a content mismatch all return
-            // null and leave the current code in place.
+            // null; the fifth failed try clears the current code, so it can't be guessed.
             if (_pairingCode is null
                 || actual.Length != _pairingCode.Length
                 || DateTimeOffset.UtcNow > _pairingExpiresAt
                 || !CryptographicOperations.FixedTimeEquals(
                     Encoding.UTF8.GetBytes(_pairingCode), Encoding.UTF8.GetBytes(actual)))
+            {
+                if (++_pairingFailures >= 5) _pairingCode = null;
                 return null;
+            }
             // Clearing the code makes it single-use, so a repeated exchange returns null until a
             // new code is created.
             _pairingCode = null;
