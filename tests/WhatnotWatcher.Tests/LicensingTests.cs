@@ -76,14 +76,14 @@ public class LicensingTests
     [Fact]
     public async Task EndedTrialStopsSalesAndTestPrints()
     {
-        string dataFolder;
+        string dataFolder, file;
         await using (var first = await CompanionProcess.StartAsync())
         {
             await first.PairAsync();
             await first.Client.GetAsync("/license/status");
             dataFolder = first.DataFolder;
+            file = Path.Combine(first.StateFolder, "license.json");
         }
-        var file = Path.Combine(dataFolder, "StreamTag", "license.json");
         var state = JsonNode.Parse(File.ReadAllText(file))!;
         state["trialStartedAt"] = DateTimeOffset.UtcNow.AddDays(-15).ToString("O");
         File.WriteAllText(file, state.ToJsonString());
@@ -113,7 +113,8 @@ public class LicensingTests
         Assert.False(new LicenseVerifier(Options.Create(new LicenseOptions())).TryVerify(signed, "device-1", out PrintInstruction? _));
     }
 
-    private static (string Payload, string Signature) Sign<T>(ECDsa key, T value)
+    /// <summary>Signs a payload as the account and update services do; UpdateTests signs with it too.</summary>
+    internal static (string Payload, string Signature) Sign<T>(ECDsa key, T value)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(value);
         return (EncodeToString(payload), EncodeToString(key.SignData(payload, HashAlgorithmName.SHA256)));

@@ -134,10 +134,8 @@ public class UpdateTests
 
     private static byte[] Signed(ECDsa key, UpdateManifest manifest)
     {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(manifest);
-        return JsonSerializer.SerializeToUtf8Bytes(new SignedUpdateManifest(
-            System.Buffers.Text.Base64Url.EncodeToString(payload),
-            System.Buffers.Text.Base64Url.EncodeToString(key.SignData(payload, HashAlgorithmName.SHA256))));
+        var (payload, signature) = LicensingTests.Sign(key, manifest);
+        return JsonSerializer.SerializeToUtf8Bytes(new SignedUpdateManifest(payload, signature));
     }
 
     private static string StandIn(string file) =>
