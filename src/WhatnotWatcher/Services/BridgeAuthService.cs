@@ -25,11 +25,11 @@ public sealed class BridgeAuthService
 
     public BridgeAuthService()
     {
-        var roaming = Path.Combine(
+        var dataDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "StreamTag");
-        Directory.CreateDirectory(roaming);
-        var tokenFile = Path.Combine(roaming, "bridge.dat");
+        Directory.CreateDirectory(dataDirectory);
+        var tokenFile = Path.Combine(dataDirectory, "bridge.dat");
         if (File.Exists(tokenFile))
         {
             try
