@@ -75,11 +75,11 @@ internal class Program
 
         app.Use(async (context, next) =>
         {
-            var exemptPaths = context.Request.Path == "/"
+            var isExemptPath = context.Request.Path == "/"
                 || context.Request.Path == "/health"
                 || context.Request.Path == "/bridge/pair";
 
-            if (exemptPaths || context.RequestServices
+            if (isExemptPath || context.RequestServices
                 .GetRequiredService<BridgeAuthService>()
                 .IsAuthorized(context.Request))
             {
