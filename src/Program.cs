@@ -211,7 +211,7 @@ internal class Program
                         ok = false,
                         paused = true,
                         error = "StreamTag Desktop is paused."
-                    }, statusCode: 423);
+                    }, statusCode: StatusCodes.Status423Locked);
                 }
 
                 var path = showStorage.SaveScreenshot(
