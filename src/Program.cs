@@ -454,13 +454,11 @@ internal class Program
                     showName,
                     printError);
 
-                var completed = printError is null;
-                var recordType = isGiveaway ? "giveaway" : "auction";
                 return Results.Ok(new
                 {
-                    ok = completed,
+                    ok = printError is null,
                     completed = true,
-                    recordType,
+                    recordType = isGiveaway ? "giveaway" : "auction",
                     licenseUsed = usedOfflineCache,
                     licenseWarning = usedOfflineCache ? authorization.Error : null,
                     printed = itemLabelPrinted,
