@@ -335,7 +335,7 @@ internal class Program
                 var eventId = ReadString(product, "id") ?? "";
                 var listingId = ReadString(product, "listingId") ?? "";
                 var endedAt = isGiveaway
-                    ? ReadActualStartTime(product, "giveaway", "giveawayEndTime")
+                    ? ReadNestedTimeMs(product, "giveaway", "giveawayEndTime")
                     : ReadTimeMs(product, "auctionEndTime");
                 var localAssignment = isGiveaway
                     ? (buyerNumberService.TryGetNumber(showId, buyer, out var existingGiveawayNumber)
@@ -921,7 +921,7 @@ internal class Program
         }
     }
 
-    private static DateTime ReadActualStartTime(
+    private static DateTime ReadNestedTimeMs(
         JsonElement element,
         string objectPropertyName,
         string timePropertyName)
