@@ -100,7 +100,7 @@ public sealed class LabelRenderer
             FormatFlags = maxLines == 1 ? StringFormatFlags.NoWrap : 0
         };
 
-        // A line is about 1.15 em high, so the first size fills the box with maxLines lines.
+        // A line is about 1.15 em high; 1.2 leaves a little room, so maxLines lines fill the box.
         var size = box.Height / maxLines / 1.2f;
         var smallest = size * 0.3f;
         while (true)
@@ -116,9 +116,10 @@ public sealed class LabelRenderer
                     && needed.Height < lineHeight * (maxLines + 0.5f);
             }
 
-            if (Fits(text) || size <= smallest)
+            var fits = Fits(text);
+            if (fits || size <= smallest)
             {
-                if (!Fits(text))
+                if (!fits)
                 {
                     // Binary search for the longest start of the text that fits with "…".
                     int shortest = 0, longest = text.Length - 1;
