@@ -41,7 +41,7 @@ public class PrintingTests
         Assert.Equal(HttpStatusCode.BadRequest,
             (await companion.Client.PostAsJsonAsync("/screenshot", Shot("data:image/png;base64,%%"))).StatusCode);
         await companion.Client.PostAsJsonAsync("/control/pause", new { paused = true });
-        Assert.Equal((HttpStatusCode)423,
+        Assert.Equal(HttpStatusCode.Locked,
             (await companion.Client.PostAsJsonAsync("/screenshot", Shot("data:image/png;base64,AAAA"))).StatusCode);
     }
 
